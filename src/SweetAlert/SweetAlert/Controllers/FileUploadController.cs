@@ -174,7 +174,7 @@ namespace ver3.Controllers
 
         public ActionResult DownloadFile()
         {
-            string fileName = "~/File/example.xlsx";
+            string fileName = Server.MapPath("~/File/example.xlsx");
             string mimeType = MimeMapping.GetMimeMapping(Path.GetFileName(fileName));
             return File(fileName, mimeType, Path.GetFileName(fileName));
         }
