@@ -18,14 +18,23 @@ public sealed class Stack : IDisposable
     public Stack()
     {
         process = Process.Start(new ProcessStartInfo("bash", [Path.Combine(Root, "start.sh"), database]))!;
-        using var http = new HttpClient();
-        for (var until = DateTime.Now.AddMinutes(3); ; Thread.Sleep(500))
+        var until = DateTime.Now.AddMinutes(3);
+        while (!Answers())
         {
-            try
-            {
-                if (http.GetAsync(Address + "/Sweet/Alert").Result.StatusCode == HttpStatusCode.OK) break;
-            }
-            catch (AggregateException) when (DateTime.Now < until) { }
+            Assert.True(DateTime.Now < until, "the stack did not answer in time");
+            Thread.Sleep(500);
+        }
+    }
+
+    static bool Answers()
+    {
+        try
+        {
+            return new HttpClient().GetAsync(Address + "/Sweet/Alert").Result.StatusCode == HttpStatusCode.OK;
+        }
+        catch (AggregateException)
+        {
+            return false;
         }
     }
 
