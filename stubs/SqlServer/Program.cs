@@ -122,7 +122,7 @@ class TdsSession
         var data = response.ToArray();
         response.SetLength(0);
         byte packetId = 1;
-        for (int offset = 0; offset < data.Length || offset == 0; offset += 4088)
+        for (int offset = 0; ; offset += 4088)
         {
             int length = Math.Min(4088, data.Length - offset);
             bool last = offset + length >= data.Length;
