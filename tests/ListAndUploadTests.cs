@@ -9,13 +9,6 @@ public class ListAndUploadTests
 {
     static readonly string Template = Path.Combine(Stack.Root, "src/SweetAlert/SweetAlert/File/example.xlsx");
 
-    static async Task<Browser> LoggedIn()
-    {
-        var browser = new Browser();
-        await browser.Login();
-        return browser;
-    }
-
     static async Task<List<string>> Listed(Browser browser, string url) =>
         Regex.Matches(await browser.Page(url), @"name=""id"" value=""(\d+)"" /></td>\s*<td>([^<]*)</td>\s*<td>([^<]*)</td>")
             .Select(m => m.Groups[2].Value + " " + m.Groups[3].Value).ToList();
@@ -29,7 +22,7 @@ public class ListAndUploadTests
     [Fact]
     public async Task ItemListFindsByPartOfTheNameTenAPage()
     {
-        var browser = await LoggedIn();
+        var browser = await Browser.LoggedIn();
         await browser.Add("Paging course", "E006", "2027-07-05", "08:00", "09:00", "2027-09-20");
 
         var first = await browser.Page("/Home/ItemList?searchString=ging%20co");
@@ -41,7 +34,7 @@ public class ListAndUploadTests
     [Fact]
     public async Task DeleteItemsDeletesTheTickedCourses()
     {
-        var browser = await LoggedIn();
+        var browser = await Browser.LoggedIn();
         Assert.Equal("請勾選課程", await browser.Msg("/Home/DeleteItems"));
 
         await browser.Add("Tick one", "E006", "2027-08-02", "13:30", "14:30");
@@ -54,7 +47,7 @@ public class ListAndUploadTests
     [Fact]
     public async Task UploadOfTheTemplateAddsItsCourseEveryWeek()
     {
-        var browser = await LoggedIn();
+        var browser = await Browser.LoggedIn();
         Assert.Equal("1 筆資料加入成功", await Upload(browser, "example.xlsx", File.ReadAllBytes(Template)));
         Assert.Equal(
             ["Example course 2027-02-15 08:00", "Example course 2027-02-22 08:00", "Example course 2027-03-01 08:00", "Example course 2027-03-08 08:00", "Example course 2027-03-15 08:00"],
@@ -64,7 +57,7 @@ public class ListAndUploadTests
     [Fact]
     public async Task UploadRejectsOtherFilesAndEmptyWorkbooks()
     {
-        var browser = await LoggedIn();
+        var browser = await Browser.LoggedIn();
         Assert.Equal("請上傳正確格式", await Upload(browser, "timetable.txt", "not a workbook"u8.ToArray()));
         Assert.Equal("上傳資料為空", await Upload(browser, "short.xlsx", File.ReadAllBytes(Path.Combine(Stack.Root, "tests/data/short.xlsx"))));
     }

@@ -87,6 +87,13 @@ public class Browser
 
     public Task<string> Login(string password = "admin1234") => Msg("/Home/login", ("username", "admin"), ("password", password));
 
+    public static async Task<Browser> LoggedIn()
+    {
+        var browser = new Browser();
+        await browser.Login();
+        return browser;
+    }
+
     public Task<string> Add(string text, string room, string date, string start, string end, string repeatUntil = null) =>
         Msg("/Home/add11", Course(text, room, date, start, end,
             ("repeat", (repeatUntil != null).ToString()), ("rep_end", repeatUntil ?? ""), ("rep_day", "7")));

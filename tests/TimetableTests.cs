@@ -12,17 +12,10 @@ public class TimetableTests
             .Select(row => Regex.Matches(row.Groups[1].Value, @"<t[dh][^>]*>.*?</t[dh]>", RegexOptions.Singleline).Select(c => c.Value).ToArray())
             .ToList();
 
-    static async Task<Browser> LoggedIn()
-    {
-        var browser = new Browser();
-        await browser.Login();
-        return browser;
-    }
-
     [Fact]
     public async Task AddedCourseShowsOnTheWeekAndDayPages()
     {
-        var browser = await LoggedIn();
+        var browser = await Browser.LoggedIn();
         Assert.Equal("E212 Algebra 加入成功", await browser.Add("Algebra", "E212", "2027-04-05", "09:00", "11:00"));
 
         Assert.Matches("<td>Algebra</td>\\s*<td>2027-04-05</td>\\s*<td>09:00</td>\\s*<td>11:00</td>", await browser.Page("/Home/Index_?room=E212"));
@@ -39,7 +32,7 @@ public class TimetableTests
     [Fact]
     public async Task RepeatedAddIsWeeklyUntilRepEnd()
     {
-        var browser = await LoggedIn();
+        var browser = await Browser.LoggedIn();
         Assert.Equal("E213 Weekly 加入成功", await browser.Add("Weekly", "E213", "2027-04-06", "08:00", "09:00", "2027-04-27"));
 
         var dates = Regex.Matches(await browser.Page("/Home/Index_?room=E213"), @"<td>Weekly</td>\s*<td>([\d-]+)</td>").Select(m => m.Groups[1].Value);
@@ -49,7 +42,7 @@ public class TimetableTests
     [Fact]
     public async Task AddRejectsEndNotAfterStartAndOverlaps()
     {
-        var browser = await LoggedIn();
+        var browser = await Browser.LoggedIn();
         Assert.Equal("結束時間必須大於起始時間", await browser.Add("Late", "E217", "2027-04-07", "10:00", "10:00"));
         Assert.Equal("E217 First 加入成功", await browser.Add("First", "E217", "2027-04-07", "09:00", "11:00"));
         Assert.Equal("該時間已有課程存在", await browser.Add("Clash", "E217", "2027-04-07", "10:00", "12:00"));
@@ -60,7 +53,7 @@ public class TimetableTests
     [Fact]
     public async Task EditReturnsTheCourseForTheForm()
     {
-        var browser = await LoggedIn();
+        var browser = await Browser.LoggedIn();
         await browser.Add("Chemistry", "C220", "2027-04-08", "13:30", "15:30");
         var id = await browser.IdOf("C220", "Chemistry", "2027-04-08");
 
@@ -76,7 +69,7 @@ public class TimetableTests
     [Fact]
     public async Task UpdateMovesOneCourseOrItsWeeklySeries()
     {
-        var browser = await LoggedIn();
+        var browser = await Browser.LoggedIn();
         await browser.Add("Biology", "C342", "2027-04-09", "08:00", "09:00");
         var id = await browser.IdOf("C342", "Biology", "2027-04-09");
         Assert.Equal("C342 Biology 2 更新成功", await browser.Msg("/Home/Update", [("id", id), .. Browser.Course("Biology 2", "C342", "2027-04-09", "10:00", "12:00")]));
@@ -99,7 +92,7 @@ public class TimetableTests
     [Fact]
     public async Task DeleteRemovesOneCourseOrItsWeeklySeries()
     {
-        var browser = await LoggedIn();
+        var browser = await Browser.LoggedIn();
         await browser.Add("Once", "C120", "2027-06-01", "08:00", "09:00");
         var id = await browser.IdOf("C120", "Once", "2027-06-01");
         Assert.Equal("Once  刪除成功", await browser.Msg("/Home/Delete", ("id", id), ("text", "Once")));
