@@ -31,6 +31,7 @@ public class AccountTests
         var before = await browser.Post("/Home/Edit", ("id", "1"));
         Assert.Equal(HttpStatusCode.Redirect, before.StatusCode);
         Assert.Equal("/Home/login", before.Headers.Location!.OriginalString);
+        Assert.Equal(HttpStatusCode.Redirect, (await browser.Post("/Home/add11", Browser.Course("Anonymous", "E006", "2027-04-05", "08:00", "09:00"))).StatusCode);
 
         await browser.Login();
         Assert.Equal(JsonValueKind.Object, (await Browser.Answer(await browser.Post("/Home/Edit", ("id", "1")))).ValueKind);

@@ -281,6 +281,7 @@ namespace ver3.Controllers
             return PartialView("~/Views/Home/info.cshtml");
 
         }
+        [AdminAuthorize]
         [HttpPost]
         public ActionResult add11(HomeViewModel data_json)
         {
