@@ -46,6 +46,8 @@ public class TimetableTests
         Assert.Equal("結束時間必須大於起始時間", await browser.Add("Late", "E217", "2027-04-07", "10:00", "10:00"));
         Assert.Equal("E217 First 加入成功", await browser.Add("First", "E217", "2027-04-07", "09:00", "11:00"));
         Assert.Equal("該時間已有課程存在", await browser.Add("Clash", "E217", "2027-04-07", "10:00", "12:00"));
+        Assert.Equal("該時間已有課程存在", await browser.Add("Clash", "E217", "2027-03-31", "10:00", "12:00", "2027-04-14"));
+        Assert.Equal("請檢查輸入資料", await browser.Add("Clash", "E217", "2027-05-05", "10:00", "12:00", "2027-05-01"));
         Assert.Equal("C125 Elsewhere 加入成功", await browser.Add("Elsewhere", "C125", "2027-04-07", "10:00", "12:00"));
         Assert.DoesNotContain("Clash", await browser.Page("/Home/Index_?room=E217"));
     }

@@ -302,6 +302,14 @@ namespace ver3.Controllers
                         connection.Close();
                         return Json(json);
                     }
+                    if (data_json.repeat && (data_json.rep_day < 1 || data_json.rep_end < data_json.startdate.Date))
+                    {
+                        returnMSG.states = "error";
+                        returnMSG.msg = "請檢查輸入資料";
+                        json = JsonConvert.SerializeObject(returnMSG);
+                        connection.Close();
+                        return Json(json);
+                    }
                     //檢查DB時間
                     query = "select id from class WHERE startdate < @endDate AND enddate > @startDate AND classroom=@classroom;";
                     SqlCommand command = new SqlCommand(query, connection, transaction);
@@ -311,6 +319,12 @@ namespace ver3.Controllers
                     SqlDataAdapter adapter = new SqlDataAdapter(command);
                     DataSet ds = new DataSet();
                     adapter.Fill(ds);
+                    for (int days = data_json.rep_day; data_json.repeat && data_json.startdate.AddDays(days) <= data_json.rep_end.AddDays(1); days += data_json.rep_day)
+                    {
+                        command.Parameters["@startDate"].Value = data_json.startdate.AddDays(days);
+                        command.Parameters["@endDate"].Value = data_json.enddate.AddDays(days);
+                        adapter.Fill(ds);
+                    }
 
                     if (ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0)
                     {
