@@ -80,6 +80,7 @@ public class TimetableTests
         await browser.Add("Series", "C117", "2027-05-03", "08:00", "10:00", "2027-05-17");
         await browser.Add("Series", "C117", "2027-05-04", "08:00", "10:00");
         id = await browser.IdOf("C117", "Series", "2027-05-03");
+        Assert.Equal("error", (await Browser.Answer(await browser.Post("/Home/Update", [("id", id), ("Multiplex", "true"), .. Browser.Course("Moved", "C117", "2027-05-03", "13:30", "15:30")]))).GetProperty("states").GetString());
         var edit = await (await browser.Post("/Home/Edit", ("id", id))).Content.ReadAsStringAsync();
         Assert.Equal("C117 Moved 更新成功", await browser.Msg("/Home/Update",
             [("id", id), ("Multiplex", "true"), ("oldData", System.Text.Json.JsonSerializer.Deserialize<string>(edit)!),

@@ -554,7 +554,8 @@ namespace ver3.Controllers
                     }
                     catch (Exception ex)
                     {
-                        json = ex.Message;
+                        returnmsg.msg = ex.Message;
+                        returnmsg.states = "error";
                         transaction.Rollback();
                     }
                 }
@@ -603,7 +604,8 @@ namespace ver3.Controllers
                 }
                 catch (Exception ex)
                 {
-                    var msgerr = ex.Message;
+                    returnmsg.msg = ex.Message;
+                    returnmsg.states = "error";
                     transaction.Rollback();
                 }
             }
