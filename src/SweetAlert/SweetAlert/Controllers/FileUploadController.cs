@@ -76,38 +76,38 @@ namespace ver3.Controllers
                     DateTime selectedDate = new DateTime(year, month, day);
                     int beginDay = (int)selectedDate.DayOfWeek;
 
-                    int FL = 0;
+                    int dayOffset = 0;
                     for (int i = 3; i < dt.Rows.Count; i++)
                     {
-                        FL = int.Parse(dt.Rows[i][1].ToString()) - beginDay;
-                        if (FL < 0)
+                        dayOffset = int.Parse(dt.Rows[i][1].ToString()) - beginDay;
+                        if (dayOffset < 0)
                         {
-                            FL += 7;
+                            dayOffset += 7;
                         }
-                        dt.Rows[i][1] = FL;
+                        dt.Rows[i][1] = dayOffset;
                     }
 
 
                     for (int i = 3; i < dt.Rows.Count; i++)
                     {
-                        string start15 = dt.Rows[i][3].ToString();
-                        string end15 = dt.Rows[i][4].ToString();
+                        string startText = dt.Rows[i][3].ToString();
+                        string endText = dt.Rows[i][4].ToString();
 
                         // 檢查是否是1200格式的時間字符串
-                        if (start15.Length == 3)
+                        if (startText.Length == 3)
                         {
-                            start15 = start15.PadLeft(4, '0');
+                            startText = startText.PadLeft(4, '0');
                         }
-                        if (end15.Length == 3)
+                        if (endText.Length == 3)
                         {
-                            end15 = end15.PadLeft(4, '0');
+                            endText = endText.PadLeft(4, '0');
                         }
 
                         // 分割時間字符串
-                        startHour = int.Parse(start15.Substring(0, 2));
-                        startTime = int.Parse(start15.Substring(2, 2));
-                        endHour = int.Parse(end15.Substring(0, 2));
-                        endTime = int.Parse(end15.Substring(2, 2));
+                        startHour = int.Parse(startText.Substring(0, 2));
+                        startTime = int.Parse(startText.Substring(2, 2));
+                        endHour = int.Parse(endText.Substring(0, 2));
+                        endTime = int.Parse(endText.Substring(2, 2));
 
                         // 合併時間並創建新的DateTime
 

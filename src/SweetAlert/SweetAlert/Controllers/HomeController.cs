@@ -151,18 +151,18 @@ namespace ver3.Controllers
                     connection.Open();
                     DateTime date1 = Convert.ToDateTime(date);
                     DateTime date2 = date1.AddDays(1);
-                    DataTable bedtable = new DataTable();
+                    DataTable table = new DataTable();
 
 
 
                     SqlCommand command = new SqlCommand("select * from class where startdate between @startDate and @endDate", connection);
                     command.Parameters.AddWithValue("@startDate", date);
                     command.Parameters.AddWithValue("@endDate", date2.ToString("yyyy-MM-dd"));
-                    SqlDataAdapter bedadapter = new SqlDataAdapter(command);
-                    bedadapter.Fill(bedtable);
-                    DateTime date_8 = DateTime.Today.AddHours(8);
-                    DateTime date_8_2 = DateTime.Today.AddHours(12);
-                    string text;
+                    SqlDataAdapter adapter = new SqlDataAdapter(command);
+                    adapter.Fill(table);
+                    DateTime slotTime = DateTime.Today.AddHours(8);
+                    DateTime noon = DateTime.Today.AddHours(12);
+                    string classroom;
                     short rowspan;
                     DateTime time;
 
@@ -177,16 +177,16 @@ namespace ver3.Controllers
 
                     for (int i = 0; i < 14; i++)
                     {
-                        foreach (DataRow row in bedtable.Rows)
+                        foreach (DataRow row in table.Rows)
                         {
-                            text = row[4].ToString();
-                            text = text.Replace(" ", "");
+                            classroom = row[4].ToString();
+                            classroom = classroom.Replace(" ", "");
                             rowspan = Int16.Parse(row[5].ToString());
                             time = DateTime.Parse(row[2].ToString());
-                            if (time.TimeOfDay == date_8.TimeOfDay)
+                            if (time.TimeOfDay == slotTime.TimeOfDay)
                             {
 
-                                switch (text)
+                                switch (classroom)
                                 {
                                     case "E006":
                                         data_color_in(i, 1, rowspan, model, row);
@@ -222,11 +222,11 @@ namespace ver3.Controllers
                             }
 
                         }
-                        if (date_8 == date_8_2)
+                        if (slotTime == noon)
                         {
-                            date_8 = date_8.AddMinutes(30);
+                            slotTime = slotTime.AddMinutes(30);
                         }
-                        date_8 = date_8.AddMinutes(60);
+                        slotTime = slotTime.AddMinutes(60);
                     }
                 }
                 ViewBag.states = "day";
@@ -412,16 +412,16 @@ namespace ver3.Controllers
 
                 try
                 {
-                    DataTable bedtable = new DataTable();
+                    DataTable table = new DataTable();
 
 
                     SqlCommand command = new SqlCommand("SELECT * FROM class where id= @id ", connection);
                     command.Parameters.AddWithValue("@id", id);
 
-                    SqlDataAdapter bedadapter = new SqlDataAdapter(command);
+                    SqlDataAdapter adapter = new SqlDataAdapter(command);
 
-                    bedadapter.Fill(bedtable);
-                    foreach (DataRow row in bedtable.Rows)
+                    adapter.Fill(table);
+                    foreach (DataRow row in table.Rows)
                     {
                         data = new editModel
                         {
@@ -640,7 +640,7 @@ namespace ver3.Controllers
                 using (SqlConnection connection = new SqlConnection(System.Configuration.ConfigurationManager.ConnectionStrings["host"].ConnectionString))
                 {
                     connection.Open();
-                    DataTable bedtable = new DataTable();
+                    DataTable table = new DataTable();
 
 
                     SqlCommand command = new SqlCommand("SELECT * FROM user_table where username=@username and password=@password", connection);
@@ -648,12 +648,12 @@ namespace ver3.Controllers
                     command.Parameters["username"].Value = data.username;
                     command.Parameters.Add("password", SqlDbType.NChar);
                     command.Parameters["password"].Value = data.password;
-                    SqlDataAdapter bedadapter = new SqlDataAdapter(command);
+                    SqlDataAdapter adapter = new SqlDataAdapter(command);
 
-                    bedadapter.Fill(bedtable);
-                    if (bedtable.Rows.Count == 1)
+                    adapter.Fill(table);
+                    if (table.Rows.Count == 1)
                     {
-                        Session["AdminUserID"] = bedtable.Rows[0][1].ToString().Replace(" ", "");
+                        Session["AdminUserID"] = table.Rows[0][1].ToString().Replace(" ", "");
                         returnmsg.msg = "登入成功";
                         returnmsg.states = "success";
 
@@ -775,25 +775,25 @@ namespace ver3.Controllers
             return Json(json);
         }
 
-        public static void data_color_in(int i,int aa, int rowspan, MyTableViewModel model,DataRow row)
+        public static void data_color_in(int i,int column, int rowspan, MyTableViewModel model,DataRow row)
         {
             for (int index = 0; index < rowspan; index++)
             {
 
                 if (index == 0)
                 {
-                    model.RowsWithRowspan[i + index][aa].Value = row[1].ToString();
+                    model.RowsWithRowspan[i + index][column].Value = row[1].ToString();
                 }
                 else
                 {
-                    model.RowsWithRowspan[i + index][aa].Value = " ";
+                    model.RowsWithRowspan[i + index][column].Value = " ";
                 }
 
-                model.RowsWithRowspan[i + index][aa].color = row[6].ToString().Replace(" ", "");
+                model.RowsWithRowspan[i + index][column].color = row[6].ToString().Replace(" ", "");
 
                 if (index == rowspan - 1)
                 {
-                    model.RowsWithRowspan[i + index][aa].Rowspan = 10;
+                    model.RowsWithRowspan[i + index][column].Rowspan = 10;
                 }
             }
 
@@ -808,13 +808,13 @@ namespace ver3.Controllers
                 try
                 {
                     //--查詢
-                    DataTable bedtable = new DataTable();
+                    DataTable table = new DataTable();
                     SqlCommand command = new SqlCommand("SELECT * FROM class where classroom= @room ", connection);
                     command.Parameters.AddWithValue("@room", room);
-                    SqlDataAdapter bedadapter = new SqlDataAdapter(command);
+                    SqlDataAdapter adapter = new SqlDataAdapter(command);
 
-                    bedadapter.Fill(bedtable);
-                    foreach (DataRow row in bedtable.Rows)
+                    adapter.Fill(table);
+                    foreach (DataRow row in table.Rows)
                     {
                         items.Add(new HomeViewModel
                         {

@@ -32,8 +32,8 @@ namespace ver3.Models
 
                         SqlDataAdapter sda = new SqlDataAdapter(sqlComm);
                         sda.Fill(dtRecord);
-                        string userrrrrrr = dtRecord.Rows[0][1].ToString().Replace(" ", "");
-                        if (uid == userrrrrrr)
+                        string username = dtRecord.Rows[0][1].ToString().Replace(" ", "");
+                        if (uid == username)
                         {
                             isLogin = true;
                         }
