@@ -134,7 +134,6 @@ namespace ver3.Controllers
                                         set @startdate=DATEADD(DD, @rep_day, @startdate)
                                     set @enddate=DATEADD(DD, @rep_day, @enddate)
 	                                    end";
-                                SqlCommand cmdAdd = new SqlCommand(queryAdd, connection);
                                 model.rep_end = model.rep_end.AddDays(1);
                                 model.color = "#99ccff";
                                 connection.Execute(queryAdd, model, commandType: CommandType.Text, transaction: trans);

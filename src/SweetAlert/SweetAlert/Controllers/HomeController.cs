@@ -232,9 +232,8 @@ namespace ver3.Controllers
                 ViewBag.states = "day";
                 ViewBag.msg = date;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                var DBmsgerr = ex.Message;
             }
             
             return PartialView("~/Views/Home/day_action2.cshtml", model);
@@ -443,9 +442,8 @@ namespace ver3.Controllers
                     data.date = starttime.ToString("yyyy-MM-dd");
 
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    var DBmsgerr = ex.Message;
                 }
 
                 connection.Close();
@@ -721,9 +719,8 @@ namespace ver3.Controllers
                         }
                         transaction.Commit();
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
-                        var msgerr = ex.Message;
                         transaction.Rollback();
                     }
                 }
@@ -829,9 +826,8 @@ namespace ver3.Controllers
                     }
 
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    var DBmsgerr = ex.Message;
                 }
                 connection.Close();
 
